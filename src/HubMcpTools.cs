@@ -119,7 +119,7 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
             var org = Org(organization);
             // Any status from 300 up is reported as an error that carries the response body, so
             // the model sees the backend's own message.
-            var (status, body) = await central.GetAsync("api/v1/metrics/catalog" + org, ct, allow404: true);
+            var (status, body) = await central.GetAsync("api/v1/metrics/catalog" + org, ct, refreshKey: true);
             if ((int)status >= 300)
             {
                 return Error($"QMonitor returned HTTP {(int)status}: {body}");
@@ -156,7 +156,7 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
                 // these null-forgiving reads are non-null here.
                 var measurement = metric!["measurement"]!.GetValue<string>();
                 var (counterStatus, counterBody) =
-                    await central.GetAsync($"api/v1/metrics/{measurement}/tags/counter{org}", ct, allow404: true);
+                    await central.GetAsync($"api/v1/metrics/{measurement}/tags/counter{org}", ct, refreshKey: true);
                 return (metric, measurement, counterStatus, counterBody);
             }));
 
@@ -615,11 +615,11 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         {
             var parameters = new Dictionary<string, string?> { ["instance"] = instance };
             var path = $"api/v1/reporting/IssuesByPredicate{LocalHttpApi.QueryString(parameters)}";
-            var (byPredicateStatus, byPredicate) = await central.GetAsync(path, ct, allow404: true);
+            var (byPredicateStatus, byPredicate) = await central.GetAsync(path, ct, refreshKey: true);
             path = $"api/v1/reporting/DailyTrend{LocalHttpApi.QueryString(parameters)}";
             // The second request is sent even when the first failed; both statuses are checked
             // together afterwards.
-            var (dailyTrendStatus, dailyTrend) = await central.GetAsync(path, ct, allow404: true);
+            var (dailyTrendStatus, dailyTrend) = await central.GetAsync(path, ct, refreshKey: true);
             if ((int)byPredicateStatus >= 300 || (int)dailyTrendStatus >= 300)
             {
                 // The first failing status is reported, by-predicate before daily trend, and the
@@ -895,7 +895,7 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         {
             // Any status from 300 up becomes an error that carries the response body; lower
             // statuses return the body unchanged.
-            var (status, body) = await central.GetAsync(pathAndQuery, ct, allow404: true);
+            var (status, body) = await central.GetAsync(pathAndQuery, ct, refreshKey: true);
             return (int)status < 300 ? body : Error($"QMonitor returned HTTP {(int)status}: {body}");
         }, caller);
 
