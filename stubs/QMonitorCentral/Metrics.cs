@@ -72,9 +72,9 @@ public static class Metrics
             fields = fields.Where(f => metric.FieldTypes?.GetValueOrDefault(f) != "text").ToList();
         }
 
-        var interval = int.TryParse(query["interval"], out var seconds) ? seconds : 300;
+        var interval = query["interval"].Count == 0 ? 300 : int.TryParse(query["interval"], out var seconds) ? seconds : 0;
         if (interval < 60)
-            throw new CentralException("interval is at least 60 seconds.");
+            throw new CentralException("interval is a number of seconds, at least 60.");
         var list = points.ToList();
         var groups = list.GroupBy(p => string.Join("\u001F", groupBy.Select(t => p.Tags.GetValueOrDefault(t)))).Count();
         var buckets = Math.Ceiling((to - from).TotalSeconds / interval);
