@@ -37,17 +37,7 @@ public sealed class HubFixture : IAsyncLifetime
         CentralUrl = $"http://127.0.0.1:{FreePort()}";
         _central = Start(Path.Combine(Root, "stubs", "QMonitorCentral", "bin", Configuration, "net10.0", "QMonitorCentral.dll"),
             NewHome(), "--urls", CentralUrl);
-        Central = new HttpClient { BaseAddress = new Uri(CentralUrl) };
-        for (var attempt = 0; ; attempt++)
-            try
-            {
-                await Central.GetStringAsync("api/v1/hub/version");
-                break;
-            }
-            catch (HttpRequestException) when (attempt < 100)
-            {
-                await Task.Delay(200);
-            }
+        Central = await AnsweringAsync(CentralUrl, "api/v1/hub/version");
         Home = NewHome();
         var (exitCode, outcome) = await EnrollAsync(Home, approve: true);
         Assert.Equal(0, exitCode);
@@ -83,11 +73,17 @@ public sealed class HubFixture : IAsyncLifetime
     {
         var port = FreePort();
         Start(HubDll, home, "serve", $"--Hub:Port={port}");
-        var client = new HttpClient { BaseAddress = new Uri($"http://localhost:{port}") };
+        return await AnsweringAsync($"http://localhost:{port}", "/metrics/a%3Fb");
+    }
+
+    /// <summary>A client for <paramref name="url"/>, returned once one GET of <paramref name="path"/> gets an answer.</summary>
+    private static async Task<HttpClient> AnsweringAsync(string url, string path)
+    {
+        var client = new HttpClient { BaseAddress = new Uri(url) };
         for (var attempt = 0; ; attempt++)
             try
             {
-                await client.GetAsync("/metrics/a%3Fb");
+                await client.GetAsync(path);
                 return client;
             }
             catch (HttpRequestException) when (attempt < 100)
