@@ -49,7 +49,7 @@ public static class LocalHttpApi
     private static readonly HashSet<string> MetricParams = new(StringComparer.OrdinalIgnoreCase)
     {
         "timeFrom", "timeTo", "from", "to", "interval", "fields", "tags",
-        "aggregation", "limit", "organization",
+        "aggregation", "limit", "before", "organization",
     };
     /// <summary>
     /// Catalog, instance list and tag-value routes relay nothing but organization.

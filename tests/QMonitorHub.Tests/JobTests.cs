@@ -58,6 +58,10 @@ public class JobTests(HubFixture hub)
             "/metrics/sqlserver_cpu?organization=Acme&filter.sql_instance=SRV02&interval=86400&unknown=1"));
         Assert.All(rows.EnumerateArray(), r => Assert.Equal("SRV02", r.GetProperty("sql_instance").GetString()));
         Assert.NotEqual(0, rows.GetArrayLength());
+        const string events = "/metrics/sqlserver_events?organization=Acme&limit=1";
+        var newest = Parse(await client.GetStringAsync(events))[0].GetProperty("time").GetString();
+        var older = Parse(await client.GetStringAsync(events + "&before=" + newest))[0].GetProperty("time").GetString();
+        Assert.True(string.CompareOrdinal(older, newest) < 0);
 
         Assert.Equal("""[{"counter":"Batch Requests/sec"},{"counter":"Page life expectancy"}]""",
             await client.GetStringAsync("/metrics/sqlserver_performance/tags/counter?organization=Acme"));
