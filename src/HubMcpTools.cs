@@ -109,7 +109,7 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         "(ms, bytes, KB, %, minutes, 8 KB pages); fields without a unit are counts, states or values whose unit is " +
         "not certain. Call it before get_metric.")]
     public Task<string> ListMetricsAsync(
-        [System.ComponentModel.Description("Organization (from list_organizations); optional when the hub " +
+        [Description("Organization (from list_organizations); optional when the hub " +
             "reads a single organization")] string? organization = null,
         CancellationToken ct = default) =>
         Run(async () =>
@@ -204,7 +204,7 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         "as the sql_instance values used by get_metric filters (a named instance is HOST:INSTANCE). " +
         "For status and last data received use list_instance_status.")]
     public Task<string> ListInstancesAsync(
-        [System.ComponentModel.Description("Organization (from list_organizations); optional when the hub " +
+        [Description("Organization (from list_organizations); optional when the hub " +
             "reads a single organization")] string? organization = null,
         CancellationToken ct = default) =>
         GetAsync("api/v1/metrics/instances" + Org(organization), ct);
@@ -230,25 +230,25 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         + "actually used, group_by, interval_widened (true = the interval was enlarged to stay within the point "
         + "limit), row_count, truncated and next_before. Units of the fields are in list_metrics.")]
     public Task<string> GetMetricAsync(
-        [System.ComponentModel.Description("Measurement name from list_metrics")] string measurement,
-        [System.ComponentModel.Description("Start of the range, ISO-8601 UTC (e.g. 2026-10-20T08:00:00Z). " +
+        [Description("Measurement name from list_metrics")] string measurement,
+        [Description("Start of the range, ISO-8601 UTC (e.g. 2026-10-20T08:00:00Z). " +
             "Maximum range in list_metrics (30 days, 400 for *_hist).")] DateTime from,
-        [System.ComponentModel.Description("End of the range, ISO-8601 UTC")] DateTime to,
-        [System.ComponentModel.Description("Optional comma-separated fields, default all")] string? fields = null,
-        [System.ComponentModel.Description("Optional comma-separated tags to split by: series default all; rows only " +
+        [Description("End of the range, ISO-8601 UTC")] DateTime to,
+        [Description("Optional comma-separated fields, default all")] string? fields = null,
+        [Description("Optional comma-separated tags to split by: series default all; rows only " +
             "with aggregation, default none")] string? tags = null,
-        [System.ComponentModel.Description("Optional: mean (default for series), max, min, sum, last, first, count, " +
+        [Description("Optional: mean (default for series), max, min, sum, last, first, count, " +
             "median. On rows it aggregates them per interval")] string? aggregation = null,
-        [System.ComponentModel.Description("Optional bucket in seconds (min 60): series, or rows with aggregation")] int? interval = null,
-        [System.ComponentModel.Description("Optional filters separated by ';', alternatives by '|' (so values cannot contain " +
+        [Description("Optional bucket in seconds (min 60): series, or rows with aggregation")] int? interval = null,
+        [Description("Optional filters separated by ';', alternatives by '|' (so values cannot contain " +
             "';', '|' or ','): name=value (equal), name!=value, name~text (contains, case-insensitive), name>n, " +
             "name>=n, name<n, name<=n (numbers). Series filter on tags, rows on tags and fields " +
             "(e.g. 'sql_instance=SRV01|SRV02;database_name=Sales;duration>1000'). Events use the tag " +
             "server_instance_name, the others sql_instance (a named instance is written HOST:INSTANCE).")] string? filters = null,
-        [System.ComponentModel.Description("Optional, rows only: maximum rows (1-500, default 100)")] int? limit = null,
-        [System.ComponentModel.Description("Optional, rows only: rows older than this (next_before of the previous " +
+        [Description("Optional, rows only: maximum rows (1-500, default 100)")] int? limit = null,
+        [Description("Optional, rows only: rows older than this (next_before of the previous " +
             "call, as is), ISO-8601 UTC or epoch milliseconds")] string? before = null,
-        [System.ComponentModel.Description("Organization (from list_organizations); optional when the hub " +
+        [Description("Organization (from list_organizations); optional when the hub " +
             "reads a single organization")] string? organization = null,
         CancellationToken ct = default)
     {
@@ -289,18 +289,18 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         "'rows' with an aggregation (e.g. count of events). Same fields, tags, filters and limits " +
         "as get_metric (each period within the measurement's maximum range); split by few tags to keep it small.")]
     public Task<string> CompareMetricAsync(
-        [System.ComponentModel.Description("Measurement name from list_metrics")] string measurement,
-        [System.ComponentModel.Description("Start of the period to examine, ISO-8601 UTC")] DateTime from,
-        [System.ComponentModel.Description("End of the period to examine, ISO-8601 UTC")] DateTime to,
-        [System.ComponentModel.Description("Optional start of the baseline period, ISO-8601 UTC; it lasts " +
+        [Description("Measurement name from list_metrics")] string measurement,
+        [Description("Start of the period to examine, ISO-8601 UTC")] DateTime from,
+        [Description("End of the period to examine, ISO-8601 UTC")] DateTime to,
+        [Description("Optional start of the baseline period, ISO-8601 UTC; it lasts " +
             "as long as the examined period. Default: the period just before")] DateTime? baselineFrom = null,
-        [System.ComponentModel.Description("Optional comma-separated fields, default all (numeric fields for rows)")] string? fields = null,
-        [System.ComponentModel.Description("Optional comma-separated tags to compare by: series default all, " +
+        [Description("Optional comma-separated fields, default all (numeric fields for rows)")] string? fields = null,
+        [Description("Optional comma-separated tags to compare by: series default all, " +
             "rows default none")] string? tags = null,
-        [System.ComponentModel.Description("Optional: mean (default for series), max, min, sum, last, first, count, " +
+        [Description("Optional: mean (default for series), max, min, sum, last, first, count, " +
             "median. Required for rows (e.g. count)")] string? aggregation = null,
-        [System.ComponentModel.Description("Optional filters, same syntax as get_metric")] string? filters = null,
-        [System.ComponentModel.Description("Organization (from list_organizations); optional when the hub " +
+        [Description("Optional filters, same syntax as get_metric")] string? filters = null,
+        [Description("Organization (from list_organizations); optional when the hub " +
             "reads a single organization")] string? organization = null,
         CancellationToken ct = default)
     {
@@ -609,7 +609,7 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
             "opened/closed issues for the last 30 days (Issue Stats dashboard). Overview of where problems concentrate; then " +
             "list_open_issues for the single issues.")]
     public Task<string> ListIssueStatsAsync(
-        [System.ComponentModel.Description("Optional: only this SQL Server instance")] string? instance = null,
+        [Description("Optional: only this SQL Server instance")] string? instance = null,
         CancellationToken ct = default) =>
         Run(async () =>
         {
@@ -639,9 +639,9 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         Description("Lists the open QMonitor issues from organizations with Hub MCP access enabled (newest first), each with its organization. Use organization and issue_id " +
         "with get_issue.")]
     public Task<string> ListOpenIssuesAsync(
-        [System.ComponentModel.Description("Optional: only issues of this SQL Server instance")] string? serverName = null,
-        [System.ComponentModel.Description("Maximum issues (1-200, default 50)")] int top = 50,
-        [System.ComponentModel.Description("Optional: only this organization")] string? organization = null,
+        [Description("Optional: only issues of this SQL Server instance")] string? serverName = null,
+        [Description("Maximum issues (1-200, default 50)")] int top = 50,
+        [Description("Optional: only this organization")] string? organization = null,
         CancellationToken ct = default) =>
         Central("hub_list_open_issues", new Dictionary<string, object?>
         {
@@ -658,8 +658,8 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         "(predicate) that raised it, with its threshold. Next: get_issue_context for its history, get_metric for the " +
         "data behind it.")]
     public Task<string> GetIssueAsync(
-        [System.ComponentModel.Description("Issue id (GUID) from list_open_issues")] string issueId,
-        [System.ComponentModel.Description("Organization of the issue (from list_open_issues); optional with a " +
+        [Description("Issue id (GUID) from list_open_issues")] string issueId,
+        [Description("Organization of the issue (from list_open_issues); optional with a " +
             "single organization")] string? organization = null,
         CancellationToken ct = default)
     {
@@ -683,10 +683,10 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         Description("30-day history of the same issue on the same server/database (recurring or new?) and the " +
         "documentation of the rule: what it checks, why it matters, how to fix it.")]
     public Task<string> GetIssueContextAsync(
-        [System.ComponentModel.Description("SQL Server instance name")] string serverName,
-        [System.ComponentModel.Description("Database name, empty for instance-level issues")] string databaseName,
-        [System.ComponentModel.Description("Predicate (rule) name from get_issue")] string predicateName,
-        [System.ComponentModel.Description("Organization of the issue; optional with a single organization")] string? organization = null,
+        [Description("SQL Server instance name")] string serverName,
+        [Description("Database name, empty for instance-level issues")] string databaseName,
+        [Description("Predicate (rule) name from get_issue")] string predicateName,
+        [Description("Organization of the issue; optional with a single organization")] string? organization = null,
         CancellationToken ct = default) =>
         Central("hub_get_issue_context", new Dictionary<string, object?>
         {
@@ -703,7 +703,7 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         Description("Monitoring rules (predicates) enabled for the organization, with their expressions and thresholds. Describes configured " +
         "checks, not open issues: use it to explain why an issue was raised or which checks exist.")]
     public Task<string> ListActiveAlertsAsync(
-        [System.ComponentModel.Description("Organization; optional with a single organization")] string? organization = null,
+        [Description("Organization; optional with a single organization")] string? organization = null,
         CancellationToken ct = default) =>
         Central("hub_list_active_alerts", new Dictionary<string, object?> { ["organization"] = organization }, ct);
 
@@ -715,8 +715,8 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         "size in MB, environment, description, IT and business contact, vendor, notes, tags, server version and " +
         "description.")]
     public Task<string> ListDatabasesAsync(
-        [System.ComponentModel.Description("Optional: only the databases of this SQL Server instance")] string? serverName = null,
-        [System.ComponentModel.Description("Organization; optional with a single organization")] string? organization = null,
+        [Description("Optional: only the databases of this SQL Server instance")] string? serverName = null,
+        [Description("Organization; optional with a single organization")] string? organization = null,
         CancellationToken ct = default) =>
         Central("hub_list_databases", new Dictionary<string, object?>
         {
@@ -731,9 +731,9 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         Description("Closes one open issue in QMonitor with a closing note. Only when the user asks. The rule can raise it again: to stop that, " +
         "exclude_issue.")]
     public Task<string> CloseIssueAsync(
-        [System.ComponentModel.Description("Issue id (GUID) from list_open_issues")] string issueId,
-        [System.ComponentModel.Description("Closing note: why the issue is closed")] string? notes = null,
-        [System.ComponentModel.Description("Organization of the issue; optional with a single organization")] string? organization = null,
+        [Description("Issue id (GUID) from list_open_issues")] string issueId,
+        [Description("Closing note: why the issue is closed")] string? notes = null,
+        [Description("Organization of the issue; optional with a single organization")] string? organization = null,
         CancellationToken ct = default) =>
         Central("hub_close_issue", new Dictionary<string, object?>
         {
@@ -750,13 +750,13 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         Description("Creates a new manual issue in QMonitor, like the portal's Issues page. It is not linked to a monitoring rule, " +
         "so it cannot be excluded or trigger a rule autofix. Only when the user asks.")]
     public Task<string> CreateIssueAsync(
-        [System.ComponentModel.Description("Issue title (required, maximum 250 characters)")] string title,
-        [System.ComponentModel.Description("Issue description (maximum 500 characters)")] string? description = null,
-        [System.ComponentModel.Description("Optional SQL Server instance from the organization's monitored servers")] string? serverName = null,
-        [System.ComponentModel.Description("Optional database from the organization's inventory for the selected instance")] string? databaseName = null,
-        [System.ComponentModel.Description("Optional severity: Critical, High, Medium or Low")] string? severity = null,
-        [System.ComponentModel.Description("Optional issue tags")] string[]? tags = null,
-        [System.ComponentModel.Description("Organization; optional with a single organization")] string? organization = null,
+        [Description("Issue title (required, maximum 250 characters)")] string title,
+        [Description("Issue description (maximum 500 characters)")] string? description = null,
+        [Description("Optional SQL Server instance from the organization's monitored servers")] string? serverName = null,
+        [Description("Optional database from the organization's inventory for the selected instance")] string? databaseName = null,
+        [Description("Optional severity: Critical, High, Medium or Low")] string? severity = null,
+        [Description("Optional issue tags")] string[]? tags = null,
+        [Description("Organization; optional with a single organization")] string? organization = null,
         CancellationToken ct = default) =>
         Central("hub_create_issue", new Dictionary<string, object?>
         {
@@ -775,8 +775,8 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
     [McpServerTool(Name = "reopen_issue", Title = "Reopen issue", ReadOnly = false, Destructive = false, Idempotent = true, OpenWorld = false),
         Description("Reopens one closed issue in QMonitor. Only when the user asks.")]
     public Task<string> ReopenIssueAsync(
-        [System.ComponentModel.Description("Issue id (GUID)")] string issueId,
-        [System.ComponentModel.Description("Organization of the issue; optional with a single organization")] string? organization = null,
+        [Description("Issue id (GUID)")] string issueId,
+        [Description("Organization of the issue; optional with a single organization")] string? organization = null,
         CancellationToken ct = default) =>
         Central("hub_reopen_issue", new Dictionary<string, object?>
         {
@@ -792,14 +792,14 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
         Description("Creates an exclusion from an issue raised by a rule: the rule is no longer evaluated on the chosen scope (by default the " +
         "instance, database and object of the issue; fewer scope fields = wider exclusion). Only when the user asks, after telling them the scope.")]
     public Task<string> ExcludeIssueAsync(
-        [System.ComponentModel.Description("Issue id (GUID)")] string issueId,
-        [System.ComponentModel.Description("Limit the exclusion to the instance of the issue")] bool byInstance = true,
-        [System.ComponentModel.Description("Limit the exclusion to the database of the issue, if it has one")] bool byDatabase = true,
-        [System.ComponentModel.Description("Limit the exclusion to the object of the issue, if it has one")] bool byObject = true,
-        [System.ComponentModel.Description("Optional: limit to the instances with this tag (one of the tags of the issue's server)")] string? instanceTag = null,
-        [System.ComponentModel.Description("Optional: limit to this server group (one of the groups of the issue's server)")] string? instanceGroup = null,
-        [System.ComponentModel.Description("Also close the open issues that match the exclusion")] bool closeIssues = false,
-        [System.ComponentModel.Description("Organization of the issue; optional with a single organization")] string? organization = null,
+        [Description("Issue id (GUID)")] string issueId,
+        [Description("Limit the exclusion to the instance of the issue")] bool byInstance = true,
+        [Description("Limit the exclusion to the database of the issue, if it has one")] bool byDatabase = true,
+        [Description("Limit the exclusion to the object of the issue, if it has one")] bool byObject = true,
+        [Description("Optional: limit to the instances with this tag (one of the tags of the issue's server)")] string? instanceTag = null,
+        [Description("Optional: limit to this server group (one of the groups of the issue's server)")] string? instanceGroup = null,
+        [Description("Also close the open issues that match the exclusion")] bool closeIssues = false,
+        [Description("Organization of the issue; optional with a single organization")] string? organization = null,
         CancellationToken ct = default) =>
         Central("hub_exclude_issue", new Dictionary<string, object?>
         {
@@ -819,7 +819,7 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
     [McpServerTool(Name = "list_exclusions", Title = "List exclusions", ReadOnly = true, Idempotent = true, OpenWorld = false),
         Description("Exclusions of one organization: rules disabled on an instance, database, object, tag or server group.")]
     public Task<string> ListExclusionsAsync(
-        [System.ComponentModel.Description("Organization; optional with a single organization")] string? organization = null,
+        [Description("Organization; optional with a single organization")] string? organization = null,
         CancellationToken ct = default) =>
         Central("hub_list_exclusions", new Dictionary<string, object?> { ["organization"] = organization }, ct);
 
@@ -829,8 +829,8 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
     [McpServerTool(Name = "remove_exclusion", Title = "Remove exclusion", ReadOnly = false, Destructive = true, Idempotent = true, OpenWorld = false),
         Description("Removes one exclusion: the rule is evaluated again on that scope. Closed issues stay closed. Only when the user asks.")]
     public Task<string> RemoveExclusionAsync(
-        [System.ComponentModel.Description("exclusion_id from list_exclusions")] string exclusionId,
-        [System.ComponentModel.Description("Organization; optional with a single organization")] string? organization = null,
+        [Description("exclusion_id from list_exclusions")] string exclusionId,
+        [Description("Organization; optional with a single organization")] string? organization = null,
         CancellationToken ct = default) =>
         Central("hub_remove_exclusion", new Dictionary<string, object?>
         {
@@ -861,7 +861,7 @@ public class HubMcpTools(CentralClient central, IssueWatcher issues, ILogger<Hub
     [McpServerTool(Name = "acknowledge_issues", Title = "Acknowledge issues", ReadOnly = false, Destructive = false, Idempotent = true, OpenWorld = false),
         Description("Removes reviewed issues from the list_new_issues queue. It does not close them in QMonitor.")]
     public Task<string> AcknowledgeIssuesAsync(
-        [System.ComponentModel.Description("Comma-separated issue ids (GUID)")] string issueIds,
+        [Description("Comma-separated issue ids (GUID)")] string issueIds,
         CancellationToken ct = default) =>
         Run(async () =>
         {
