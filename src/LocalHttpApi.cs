@@ -241,7 +241,7 @@ public static class LocalHttpApi
 
     // Accept only requests addressed to a loopback host that carry no
     // Origin header and no cross-site Sec-Fetch-Site value.
-    internal static bool IsLocalRequest(Microsoft.AspNetCore.Http.HttpRequest request) =>
+    internal static bool IsLocalRequest(HttpRequest request) =>
         (AllowedHosts.Contains(request.Host.Host, StringComparer.OrdinalIgnoreCase) || request.Host.Host == "::1")
         && !request.Headers.ContainsKey("Origin")
         && request.Headers["Sec-Fetch-Site"].ToString() is "" or "none" or "same-origin";
