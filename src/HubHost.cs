@@ -103,7 +103,7 @@ public static class HubHost
         // The more specific Microsoft.Hosting.Lifetime override wins over the Microsoft one, so
         // startup and shutdown lines still show. The file sink always uses the full template,
         // exceptions included, whatever the mode.
-        var console = new LoggerConfiguration()
+        var loggerConfiguration = new LoggerConfiguration()
             .MinimumLevel.Is(level)
             .MinimumLevel.Override("Microsoft", LogEventLevel.Warning)
             .MinimumLevel.Override("Microsoft.Hosting.Lifetime", LogEventLevel.Information)
@@ -126,7 +126,7 @@ public static class HubHost
                 retainedFileCountLimit: 14);
         // This sets the static logger used by the whole process, so calling AddHubServices again
         // replaces it.
-        Log.Logger = console.CreateLogger();
+        Log.Logger = loggerConfiguration.CreateLogger();
 
         // With no logger argument, AddSerilog uses the static Log.Logger set above, and dispose:
         // true flushes and closes it when the provider is disposed.
