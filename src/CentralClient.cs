@@ -60,7 +60,7 @@ public class CentralClient
     /// </summary>
     public async Task<HubCredential?> PollEnrollmentAsync(Guid code, string clientId, CancellationToken ct)
     {
-        JsonElement body = (await _http.GetFromJsonAsync<JsonElement>($"api/v1/hub/enrollment/status/{code}", ct))!;
+        JsonElement body = await _http.GetFromJsonAsync<JsonElement>($"api/v1/hub/enrollment/status/{code}", ct);
         switch (body.GetProperty("status").GetString())
         {
             case "keys_ready":
