@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -45,7 +46,7 @@ public static class Program
         }
     }
 
-    private static HubOptions Options(Microsoft.Extensions.Configuration.IConfiguration configuration) =>
+    private static HubOptions Options(IConfiguration configuration) =>
         configuration.GetSection("Hub").Get<HubOptions>() ?? new HubOptions();
 
     /// <summary>The one-shot modes: the outcome is printed as JSON, and a failure is reported, not thrown.</summary>
